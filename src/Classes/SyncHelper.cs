@@ -143,7 +143,7 @@ namespace VelsaNor.Classes
                             }
                             allLines = GetDataFromPostgre(source, dateTimeFrom, dateTimeTo);
                         }
-                        else warnings = warnings + "No source configured for code: " + code;
+                        else warnings = warnings + "No source configured for code: " + code.Code;
                         // Null means the reader failed and logged. That also counts as nothing to
                         // send, so the run can still end as a success.
                         if (allLines == null || allLines.Count == 0) continue;
@@ -222,9 +222,8 @@ namespace VelsaNor.Classes
                     TableName = TableName.Replace("%M", dateTimeFrom.Month.ToString());
                     TableName = TableName.Replace("%YYYY", dateTimeFrom.ToString("yyyy"));
                     TableName = TableName.Replace("%YY", dateTimeFrom.ToString("yy"));
-                    // Optional time-in and time-out columns are appended in that order. They are
-                    // read below at ordinals 2 and 3, which assumes both are configured whenever
-                    // time-out is.
+                    // Optional time-in and time-out columns are appended in that order, so time-out
+                    // is read at ordinal 3 after a time-in column and at ordinal 2 without one.
                     string query = "SELECT " + QuoteName(source.UserIdColumn) + ", " + QuoteName(source.DateTimeColumn) + " " + (!string.IsNullOrWhiteSpace(source.DateTimeColumnTimeIn) ? ", " + QuoteName(source.DateTimeColumnTimeIn) + " " : "") + (!string.IsNullOrWhiteSpace(source.DateTimeColumnTimeOut) ? ", " + QuoteName(source.DateTimeColumnTimeOut) + " " : "") +
                     "FROM " + QuoteName(TableName) + " WHERE " + QuoteName(source.DateTimeColumn) + " >= @DateFrom " +
                     "AND " + QuoteName(source.DateTimeColumn) + " < @DateTo ";
@@ -260,7 +259,7 @@ namespace VelsaNor.Classes
                         lines.Add(new ApiHelper.SyncDataDTO { userid = UserId, punchtime = ConvertedDate });
                         if (!string.IsNullOrWhiteSpace(source.DateTimeColumnTimeOut))
                         {
-                            string TimeOut = selectDataComReader[3].ToString();
+                            string TimeOut = selectDataComReader[string.IsNullOrWhiteSpace(source.DateTimeColumnTimeIn) ? 2 : 3].ToString();
                             if (!string.IsNullOrWhiteSpace(TimeOut))
                             {
                                 TimeOut = TimeOut.Replace(".", ":");
