@@ -23,7 +23,15 @@ namespace ToastNotifications
     {
         private readonly Action<NotifierConfiguration> configure;
         private NotifierConfiguration configuration;
-        private readonly List<Window> open = new List<Window>();
+
+        /// <summary>
+        /// The toasts on screen, oldest first. They are kept out of Notifier's own fields, so
+        /// that building a Notifier loads no WPF type.
+        /// </summary>
+        private static class Toasts
+        {
+            public static readonly List<Window> Open = new List<Window>();
+        }
 
         public Notifier(Action<NotifierConfiguration> configure)
         {
@@ -40,6 +48,7 @@ namespace ToastNotifications
             var cfg = configuration;
             cfg.Dispatcher.BeginInvoke(new Action(() =>
             {
+                var open = Toasts.Open;
                 var toast = new Window
                 {
                     WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, Topmost = true,
@@ -65,6 +74,7 @@ namespace ToastNotifications
         /// </summary>
         private void Arrange(NotifierConfiguration cfg)
         {
+            var open = Toasts.Open;
             var area = SystemParameters.WorkArea;
             double bottom = area.Bottom - cfg.PositionProvider.OffsetY;
             for (int i = open.Count - 1; i >= 0; i--)

@@ -1,0 +1,154 @@
+using HrmsApi;
+using Npgsql;
+using SqlServer;
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using VelsaNor.Classes;
+using VelsaNor.Models;
+using Xunit;
+
+namespace VelsaNor.Tests
+{
+    /// <summary>
+    /// DoSync from each source the tests can reach, with the HRMS stand-in in-process. PostgreSQL
+    /// is the server that .ci/run starts, on the port in VELSANOR_PG_PORT.
+    /// </summary>
+    public class SyncHelperTests
+    {
+        private static readonly string PgPort = Environment.GetEnvironmentVariable("VELSANOR_PG_PORT") ?? "5432";
+        // The window of a manual sync of March 2026: from midnight to 23:59:59 of the last day.
+        private static readonly DateTime From = new DateTime(2026, 3, 1), To = new DateTime(2026, 3, 31, 23, 59, 59);
+        private static readonly DateTime[] Outside = { From.AddSeconds(-1), To, To.AddHours(8) };
+
+        private static List<(string, DateTime)> Punches(int count)
+        {
+            return Enumerable.Range(0, count).Select(i => ("E" + (i % 4), From.AddDays(i).AddMinutes(7 * i))).ToList();
+        }
+
+        private static List<(string, DateTime)> Received(HrmsServer hrms)
+        {
+            return hrms.Batches.SelectMany(b => b).Select(p => ((string)p["userid"], (DateTime)p["punchtime"])).OrderBy(p => p.Item2).ToList();
+        }
+
+        /// <summary>
+        /// A PostgreSQL table punch_202603 holding the punches and the ones outside the window,
+        /// with the time as text, and a PostgreSource for it whose table name uses the tokens.
+        /// </summary>
+        private static int AddPostgreSource(List<(string, DateTime)> punches)
+        {
+            using (var pg = new NpgsqlConnection("Host=127.0.0.1;Port=" + PgPort + ";Database=postgres;Username=postgres;Password=unused"))
+            {
+                pg.Open();
+                new NpgsqlCommand("DROP TABLE IF EXISTS punch_202603; CREATE TABLE punch_202603 (emp_id varchar(10), punch_time varchar(19))", pg).ExecuteNonQuery();
+                foreach (var (user, time) in punches.Concat(Outside.Select(t => ("X", t))))
+                {
+                    var insert = new NpgsqlCommand("INSERT INTO punch_202603 VALUES (@user, @time)", pg);
+                    insert.Parameters.AddWithValue("user", user);
+                    insert.Parameters.AddWithValue("time", time.ToString("yyyy-MM-dd HH:mm:ss"));
+                    insert.ExecuteNonQuery();
+                }
+            }
+            using (var db = new AppDbContext())
+            {
+                var source = db.PostgreSources.Add(new PostgreSource { Server = "127.0.0.1;Port=" + PgPort, Database = "postgres", Username = "postgres", Password = "unused", Table = "punch_%YYYY%MM", UserIdColumn = "emp_id", DateTimeColumn = "punch_time" });
+                db.SaveChanges();
+                return source.Id;
+            }
+        }
+
+        private static void AddCode(string hostUrl, string code, int sqlSourceId = 0, int postgreSourceId = 0)
+        {
+            using (var db = new AppDbContext())
+            {
+                db.SyncCodes.Add(new SyncCode { HostUrl = hostUrl, Code = code, SqlSourceId = sqlSourceId, PostgreSourceId = postgreSourceId });
+                db.SaveChanges();
+            }
+        }
+
+        [Fact]
+        public async Task DoSync_FromPostgreSql_UploadsThePunchesInsideTheWindowInBatchesOf20()
+        {
+            TestApp.InitializeNewDatabase();
+            var punches = Punches(25);
+            int port = TestApp.FreePort();
+            AddCode("http://127.0.0.1:" + port, "PG-1", postgreSourceId: AddPostgreSource(punches));
+            var sync = new SyncHelper();
+            using (var hrms = new HrmsServer(port, new Dictionary<string, string> { ["PG-1"] = "Acme Ltd" }))
+            {
+                await sync.DoSync(From, To, true);
+
+                Assert.True(sync.LastSyncSuccess, sync.LastSyncMessage);
+                Assert.Equal("25 entrie(s) processed successfully (Manual)", sync.LastSyncMessage);
+                Assert.Equal(new[] { 20, 5 }, hrms.Batches.Select(b => b.Count));
+                Assert.Equal(punches, Received(hrms));
+            }
+        }
+
+        [Fact]
+        public async Task DoSync_ReportsNoCodesAnUnlinkedCodeAndARefusedBatch()
+        {
+            TestApp.InitializeNewDatabase();
+            var sync = new SyncHelper();
+            await sync.DoSync(From, To, true);
+            Assert.False(sync.LastSyncSuccess);
+            Assert.Equal("No codes found to sync", sync.LastSyncMessage);
+
+            int port = TestApp.FreePort();
+            AddCode("http://127.0.0.1:" + port, "BARE-1");
+            await sync.DoSync(From, To, true);
+            Assert.True(sync.LastSyncSuccess, sync.LastSyncMessage);
+            Assert.Equal("No source configured for code: BARE-1", sync.LastSyncMessage);
+
+            AddCode("http://127.0.0.1:" + port, "GONE-1", postgreSourceId: AddPostgreSource(Punches(3)));
+            using (var hrms = new HrmsServer(port, new Dictionary<string, string> { ["PG-1"] = "Acme Ltd" }))
+            {
+                await sync.DoSync(From, To, true);
+                Assert.Empty(hrms.Batches);
+            }
+            Assert.False(sync.LastSyncSuccess);
+            Assert.Equal("Last sync attempt failed. Unknown device code: GONE-1", sync.LastSyncMessage);
+        }
+
+        [Fact]
+        public async Task DoSync_FromSqlServer_UploadsThePunchesInsideTheWindow()
+        {
+            TestApp.InitializeNewDatabase();
+            var dataFile = Path.Combine(EnVar.AppWorkingPath, "timeclock.db");
+            var punches = Punches(7);
+            using (var data = new SQLiteConnection("Data Source=" + dataFile))
+            {
+                data.Open();
+                new SQLiteCommand("CREATE TABLE Punches (UserId TEXT, PunchTime TEXT)", data).ExecuteNonQuery();
+                foreach (var (user, time) in punches.Concat(Outside.Select(t => ("X", t))))
+                {
+                    var insert = new SQLiteCommand("INSERT INTO Punches VALUES (@user, @time)", data);
+                    insert.Parameters.AddWithValue("@user", user);
+                    insert.Parameters.AddWithValue("@time", time.ToString("yyyy-MM-dd HH:mm:ss"));
+                    insert.ExecuteNonQuery();
+                }
+            }
+            int sqlPort = TestApp.FreePort(), hrmsPort = TestApp.FreePort();
+            using (var db = new AppDbContext())
+            {
+                var source = db.SqlSources.Add(new SqlSource { Server = "127.0.0.1," + sqlPort, Database = "TimeClock", Username = "sync", Password = "secret", Table = "Punches", UserIdColumn = "UserId", DateTimeColumn = "PunchTime" });
+                db.SaveChanges();
+                db.SyncCodes.Add(new SyncCode { HostUrl = "http://127.0.0.1:" + hrmsPort, Code = "SQL-1", SqlSourceId = source.Id });
+                db.SaveChanges();
+            }
+            var sync = new SyncHelper();
+            using (new TdsServer(sqlPort, dataFile))
+            using (var hrms = new HrmsServer(hrmsPort, new Dictionary<string, string> { ["SQL-1"] = "Acme Ltd" }))
+            {
+                await sync.DoSync(From, To, false);
+
+                Assert.True(sync.LastSyncSuccess, sync.LastSyncMessage);
+                Assert.Equal("7 entrie(s) processed successfully", sync.LastSyncMessage);
+                Assert.Equal(punches, Received(hrms));
+            }
+        }
+    }
+}
