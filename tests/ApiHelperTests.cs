@@ -1,4 +1,5 @@
 using HrmsApi;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -32,6 +33,15 @@ namespace VelsaNor.Tests
                 var code = Assert.Single(db.SyncCodes.ToList());
                 Assert.Equal((host, "ACME-1", 0, 0, 0), (code.HostUrl, code.Code, code.AccessSourceId, code.SqlSourceId, code.PostgreSourceId));
             }
+        }
+
+        [Fact]
+        public void HandleExceptionAsync_ReturnsTheMessagesShownToTheUser()
+        {
+            TestApp.InitializeNewDatabase();
+            var exception = new Exception("outer", new Exception("inner", new Exception("root")));
+
+            Assert.Equal("outer | outer | inner | root", ApiHelper.HandleExceptionAsync(exception, "test"));
         }
     }
 }

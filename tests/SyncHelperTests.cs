@@ -114,6 +114,34 @@ namespace VelsaNor.Tests
         }
 
         [Fact]
+        public async Task StartSync_RunsASyncWithinSecondsAndRecordsItsTime()
+        {
+            TestApp.InitializeNewDatabase();
+            AddCode("http://127.0.0.1:" + TestApp.FreePort(), "BARE-2");
+            // Toasts need WPF's dispatcher, which Mono lacks.
+            EnVar.ShowNotification = false;
+            var started = DateTime.Now.AddSeconds(-1);
+            var sync = new SyncHelper();
+            sync.StartSync();
+            try
+            {
+                for (int i = 0; i < 50 && LastSynced() < started; i++) await Task.Delay(100);
+            }
+            finally
+            {
+                sync.StopSync();
+            }
+
+            Assert.True(LastSynced() >= started);
+            Assert.Equal("No source configured for code: BARE-2", sync.LastSyncMessage);
+        }
+
+        private static DateTime LastSynced()
+        {
+            using (var db = new AppDbContext()) return db.Settings.First().LastSynced;
+        }
+
+        [Fact]
         public async Task DoSync_FromSqlServer_UploadsThePunchesInsideTheWindow()
         {
             TestApp.InitializeNewDatabase();
