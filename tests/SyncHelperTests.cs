@@ -3,6 +3,7 @@ using Npgsql;
 using SqlServer;
 using System;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
@@ -35,23 +36,39 @@ namespace VelsaNor.Tests
         }
 
         /// <summary>
-        /// A PostgreSQL table punch_202603 holding the punches and the ones outside the window,
-        /// with the time as text, and a PostgreSource for it whose table name uses the tokens.
+        /// Creates the table punch_202603 and fills it with the punches and the ones outside the
+        /// window, the time as text.
         /// </summary>
-        private static int AddPostgreSource(List<(string, DateTime)> punches)
+        private static void CreatePunchTable(DbConnection connection, List<(string, DateTime)> punches)
         {
-            using (var pg = new NpgsqlConnection("Host=127.0.0.1;Port=" + PgPort + ";Database=postgres;Username=postgres;Password=unused"))
+            using (connection)
             {
-                pg.Open();
-                new NpgsqlCommand("DROP TABLE IF EXISTS punch_202603; CREATE TABLE punch_202603 (emp_id varchar(10), punch_time varchar(19))", pg).ExecuteNonQuery();
+                connection.Open();
+                var create = connection.CreateCommand();
+                create.CommandText = "DROP TABLE IF EXISTS punch_202603; CREATE TABLE punch_202603 (emp_id varchar(10), punch_time varchar(19))";
+                create.ExecuteNonQuery();
                 foreach (var (user, time) in punches.Concat(Outside.Select(t => ("X", t))))
                 {
-                    var insert = new NpgsqlCommand("INSERT INTO punch_202603 VALUES (@user, @time)", pg);
-                    insert.Parameters.AddWithValue("user", user);
-                    insert.Parameters.AddWithValue("time", time.ToString("yyyy-MM-dd HH:mm:ss"));
+                    var insert = connection.CreateCommand();
+                    insert.CommandText = "INSERT INTO punch_202603 VALUES (@user, @time)";
+                    foreach (var (name, value) in new[] { ("@user", user), ("@time", time.ToString("yyyy-MM-dd HH:mm:ss")) })
+                    {
+                        var parameter = insert.CreateParameter();
+                        parameter.ParameterName = name;
+                        parameter.Value = value;
+                        insert.Parameters.Add(parameter);
+                    }
                     insert.ExecuteNonQuery();
                 }
             }
+        }
+
+        /// <summary>
+        /// A PostgreSource whose table name uses the tokens, for punch_202603 in PostgreSQL.
+        /// </summary>
+        private static int AddPostgreSource(List<(string, DateTime)> punches)
+        {
+            CreatePunchTable(new NpgsqlConnection("Host=127.0.0.1;Port=" + PgPort + ";Database=postgres;Username=postgres;Password=unused"), punches);
             using (var db = new AppDbContext())
             {
                 var source = db.PostgreSources.Add(new PostgreSource { Server = "127.0.0.1;Port=" + PgPort, Database = "postgres", Username = "postgres", Password = "unused", Table = "punch_%YYYY%MM", UserIdColumn = "emp_id", DateTimeColumn = "punch_time" });
@@ -147,22 +164,11 @@ namespace VelsaNor.Tests
             TestApp.InitializeNewDatabase();
             var dataFile = Path.Combine(EnVar.AppWorkingPath, "timeclock.db");
             var punches = Punches(7);
-            using (var data = new SQLiteConnection("Data Source=" + dataFile))
-            {
-                data.Open();
-                new SQLiteCommand("CREATE TABLE Punches (UserId TEXT, PunchTime TEXT)", data).ExecuteNonQuery();
-                foreach (var (user, time) in punches.Concat(Outside.Select(t => ("X", t))))
-                {
-                    var insert = new SQLiteCommand("INSERT INTO Punches VALUES (@user, @time)", data);
-                    insert.Parameters.AddWithValue("@user", user);
-                    insert.Parameters.AddWithValue("@time", time.ToString("yyyy-MM-dd HH:mm:ss"));
-                    insert.ExecuteNonQuery();
-                }
-            }
+            CreatePunchTable(new SQLiteConnection("Data Source=" + dataFile), punches);
             int sqlPort = TestApp.FreePort(), hrmsPort = TestApp.FreePort();
             using (var db = new AppDbContext())
             {
-                var source = db.SqlSources.Add(new SqlSource { Server = "127.0.0.1," + sqlPort, Database = "TimeClock", Username = "sync", Password = "secret", Table = "Punches", UserIdColumn = "UserId", DateTimeColumn = "PunchTime" });
+                var source = db.SqlSources.Add(new SqlSource { Server = "127.0.0.1," + sqlPort, Database = "TimeClock", Username = "sync", Password = "secret", Table = "punch_%YYYY%MM", UserIdColumn = "emp_id", DateTimeColumn = "punch_time" });
                 db.SaveChanges();
                 db.SyncCodes.Add(new SyncCode { HostUrl = "http://127.0.0.1:" + hrmsPort, Code = "SQL-1", SqlSourceId = source.Id });
                 db.SaveChanges();
