@@ -58,7 +58,12 @@ namespace ToastNotifications
                 };
                 toast.Closed += (s, e) => { open.Remove(toast); Arrange(cfg); };
                 // The oldest toasts close first once the count would pass the maximum.
-                while (open.Count >= cfg.LifetimeSupervisor.MaximumCount.Count && open.Count > 0) open[0].Close();
+                while (open.Count >= cfg.LifetimeSupervisor.MaximumCount.Count && open.Count > 0)
+                {
+                    var oldest = open[0];
+                    open.RemoveAt(0);
+                    oldest.Close();
+                }
                 open.Add(toast);
                 toast.Show();
                 Arrange(cfg);
