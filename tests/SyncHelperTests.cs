@@ -21,6 +21,7 @@ namespace VelsaNor.Tests
     public class SyncHelperTests
     {
         private static readonly string PgPort = Environment.GetEnvironmentVariable("VELSANOR_PG_PORT") ?? "5432";
+        private static readonly string PgConnectionString = "Host=127.0.0.1;Port=" + PgPort + ";Database=postgres;Username=postgres;Password=unused";
         // The window of a manual sync of March 2026: from midnight to 23:59:59 of the last day.
         private static readonly DateTime From = new DateTime(2026, 3, 1), To = new DateTime(2026, 3, 31, 23, 59, 59);
         private static readonly DateTime[] Outside = { From.AddSeconds(-1), To, To.AddHours(8) };
@@ -68,7 +69,7 @@ namespace VelsaNor.Tests
         /// </summary>
         private static int AddPostgreSource(List<(string, DateTime)> punches)
         {
-            CreatePunchTable(new NpgsqlConnection("Host=127.0.0.1;Port=" + PgPort + ";Database=postgres;Username=postgres;Password=unused"), punches);
+            CreatePunchTable(new NpgsqlConnection(PgConnectionString), punches);
             using (var db = new AppDbContext())
             {
                 var source = db.PostgreSources.Add(new PostgreSource { Server = "127.0.0.1;Port=" + PgPort, Database = "postgres", Username = "postgres", Password = "unused", Table = "punch_%YYYY%MM", UserIdColumn = "emp_id", DateTimeColumn = "punch_time" });
@@ -102,11 +103,23 @@ namespace VelsaNor.Tests
                 Assert.Equal("25 entrie(s) processed successfully (Manual)", sync.LastSyncMessage);
                 Assert.Equal(new[] { 20, 5 }, hrms.Batches.Select(b => b.Count));
                 Assert.Equal(punches, Received(hrms));
+
+                // The same punches from a timestamp column.
+                using (var connection = new NpgsqlConnection(PgConnectionString))
+                {
+                    connection.Open();
+                    new NpgsqlCommand("ALTER TABLE punch_202603 ALTER COLUMN punch_time TYPE timestamp USING punch_time::timestamp", connection).ExecuteNonQuery();
+                }
+                lock (hrms.Batches) hrms.Batches.Clear();
+                await sync.DoSync(From, To, true);
+
+                Assert.True(sync.LastSyncSuccess, sync.LastSyncMessage);
+                Assert.Equal(punches, Received(hrms));
             }
         }
 
         [Fact]
-        public async Task DoSync_ReportsNoCodesAnUnlinkedCodeAndARefusedBatch()
+        public async Task DoSync_ReportsNoCodesAnUnlinkedCodeARefusedBatchAndAnUnreadableSource()
         {
             TestApp.InitializeNewDatabase();
             var sync = new SyncHelper();
@@ -128,6 +141,15 @@ namespace VelsaNor.Tests
             }
             Assert.False(sync.LastSyncSuccess);
             Assert.Equal("Last sync attempt failed. Unknown device code: GONE-1", sync.LastSyncMessage);
+
+            using (var db = new AppDbContext())
+            {
+                db.PostgreSources.First().Table = "no_such_table";
+                db.SaveChanges();
+            }
+            await sync.DoSync(From, To, true);
+            Assert.False(sync.LastSyncSuccess);
+            Assert.Equal("Last sync attempt failed. Could not read data for code: GONE-1", sync.LastSyncMessage);
         }
 
         [Fact]

@@ -25,9 +25,8 @@ namespace VelsaNor.Classes
 				// concurrent calls can overwrite one another's headers.
 				httpClient.DefaultRequestHeaders.Clear();
 				httpClient.DefaultRequestHeaders.Add("Authorization", HrmsApiAuthKey);
-				// The code is appended to the query string unescaped, so characters such as & or #
-				// change the request.
-				HttpResponseMessage hrm = await httpClient.PostAsync(host_url + "/api/attsync/add?code=" + code, null);
+				// The code is escaped, so characters such as & or # reach the service as typed.
+				HttpResponseMessage hrm = await httpClient.PostAsync(host_url + "/api/attsync/add?code=" + Uri.EscapeDataString(code), null);
 				if (hrm.IsSuccessStatusCode)
 				{
 					// The local row is stored only after the service accepts the code; a failed
@@ -140,12 +139,16 @@ namespace VelsaNor.Classes
 					var data = new { Message = message, StackTrace = stackTrace, Tag = error_tag, TimeStamp = DateTime.UtcNow, AppName = "VelsaNor", AppVersion = EnVar.AppVersion, OtherInfo = "Sync Code: " + syncCode, InnerExceptionMessage = "" };
 					// A separate client is used so clearing headers here does not touch the shared
 					// API client.
-					var logHttpClient = new HttpClient();
-					logHttpClient.DefaultRequestHeaders.Clear();
-					var content = new StringContent(JObject.FromObject(data).ToString());
-					content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-					var response = await logHttpClient.PostAsync("https://admin.vendor.example/bridge/log/error", content);
-					var responseString = await response.Content.ReadAsStringAsync();
+					using (var logHttpClient = new HttpClient())
+					{
+						logHttpClient.DefaultRequestHeaders.Clear();
+						var content = new StringContent(JObject.FromObject(data).ToString());
+						content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+						using (var response = await logHttpClient.PostAsync("https://admin.vendor.example/bridge/log/error", content))
+						{
+							var responseString = await response.Content.ReadAsStringAsync();
+						}
+					}
 				});
 
 				return message;

@@ -1,4 +1,5 @@
 using Npgsql;
+using NpgsqlTypes;
 using VelsaNor.Models;
 using System;
 using System.Collections.Generic;
@@ -86,8 +87,8 @@ namespace VelsaNor.Classes
 
         /// <summary>
         /// Reads each code's source between dateTimeFrom (inclusive) and dateTimeTo (exclusive) and
-        /// uploads in batches of 20. The first failed batch stops the whole run, so later codes are
-        /// skipped.
+        /// uploads in batches of 20. The first failed read or batch stops the whole run, so later codes
+        /// are skipped.
         /// </summary>
         public async Task DoSync(DateTime dateTimeFrom, DateTime dateTimeTo, bool IsManual)
         {
@@ -144,9 +145,10 @@ namespace VelsaNor.Classes
                             allLines = GetDataFromPostgre(source, dateTimeFrom, dateTimeTo);
                         }
                         else warnings = warnings + "No source configured for code: " + code.Code;
-                        // Null means the reader failed and logged. That also counts as nothing to
-                        // send, so the run can still end as a success.
-                        if (allLines == null || allLines.Count == 0) continue;
+                        // Null means the reader failed and logged; like a refused batch, it ends the
+                        // run as a failure.
+                        if (allLines == null) { LastSyncSuccess = false; LastSyncMessage = "Last sync attempt failed. Could not read data for code: " + code.Code; SyncInProgress = false; return; }
+                        if (allLines.Count == 0) continue;
 
                         //--uploading data---
                         for (int i = 0; i < allLines.Count; i += 20)
@@ -247,10 +249,10 @@ namespace VelsaNor.Classes
                             string TimeIn = selectDataComReader[2].ToString();
                             if (!string.IsNullOrWhiteSpace(TimeIn))
                             {
-                                // Times stored like "08.30" become "08:30" and are combined with
-                                // the row's date, giving e.g. "2024-03-05 08:30".
+                                // Times stored like "08.30" become "08:30"; the time of day, from
+                                // that text or from a date/time field, is put on the row's date.
                                 TimeIn = TimeIn.Replace(".", ":");
-                                ConvertedDate = Convert.ToDateTime(ConvertedDate.ToString("yyyy-MM-dd " + TimeIn, DateTimeFormatInfo.InvariantInfo));
+                                ConvertedDate = ConvertedDate.Date + (selectDataComReader[2] is DateTime time ? time : Convert.ToDateTime(TimeIn)).TimeOfDay;
                             }
                         }
 
@@ -259,11 +261,12 @@ namespace VelsaNor.Classes
                         lines.Add(new ApiHelper.SyncDataDTO { userid = UserId, punchtime = ConvertedDate });
                         if (!string.IsNullOrWhiteSpace(source.DateTimeColumnTimeOut))
                         {
-                            string TimeOut = selectDataComReader[string.IsNullOrWhiteSpace(source.DateTimeColumnTimeIn) ? 2 : 3].ToString();
+                            var TimeOutValue = selectDataComReader[string.IsNullOrWhiteSpace(source.DateTimeColumnTimeIn) ? 2 : 3];
+                            string TimeOut = TimeOutValue.ToString();
                             if (!string.IsNullOrWhiteSpace(TimeOut))
                             {
                                 TimeOut = TimeOut.Replace(".", ":");
-                                ConvertedDate = Convert.ToDateTime(ConvertedDate.ToString("yyyy-MM-dd " + TimeOut, DateTimeFormatInfo.InvariantInfo));
+                                ConvertedDate = ConvertedDate.Date + (TimeOutValue is DateTime time ? time : Convert.ToDateTime(TimeOut)).TimeOfDay;
                                 lines.Add(new ApiHelper.SyncDataDTO { userid = UserId, punchtime = ConvertedDate });
                             }
                         }
@@ -350,8 +353,10 @@ namespace VelsaNor.Classes
                     NpgsqlCommand selectDataCommand = new NpgsqlCommand(query, connection);
                     selectDataCommand.CommandText = query;
                     selectDataCommand.Parameters.Clear();
-                    selectDataCommand.Parameters.AddWithValue("@DateFrom", dateTimeFrom.ToString("yyyy-MM-dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo));
-                    selectDataCommand.Parameters.AddWithValue("@DateTo", dateTimeTo.ToString("yyyy-MM-dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo));
+                    // Sent untyped, so PostgreSQL reads the text as the column's own type: a
+                    // timestamp column compares as a timestamp, a text column as text.
+                    selectDataCommand.Parameters.AddWithValue("@DateFrom", NpgsqlDbType.Unknown, dateTimeFrom.ToString("yyyy-MM-dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo));
+                    selectDataCommand.Parameters.AddWithValue("@DateTo", NpgsqlDbType.Unknown, dateTimeTo.ToString("yyyy-MM-dd HH:mm:ss", DateTimeFormatInfo.InvariantInfo));
                     NpgsqlDataReader selectDataComReader = selectDataCommand.ExecuteReader();
                     while (selectDataComReader.Read())
                     {
