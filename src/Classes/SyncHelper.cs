@@ -313,11 +313,11 @@ namespace VelsaNor.Classes
                     while (selectDataComReader.Read())
                     {
                         string UserId = selectDataComReader[0].ToString();
-                        DateTime ConverteDatedIn;
+                        DateTime ConvertedDate;
                         // The TryParse result is ignored, so an unparsable value is uploaded as
                         // DateTime.MinValue.
-                        DateTime.TryParse(selectDataComReader[1].ToString(), out ConverteDatedIn);
-                        lines.Add(new ApiHelper.SyncDataDTO { userid = UserId, punchtime = ConverteDatedIn });
+                        DateTime.TryParse(selectDataComReader[1].ToString(), out ConvertedDate);
+                        lines.Add(new ApiHelper.SyncDataDTO { userid = UserId, punchtime = ConvertedDate });
                     }
                     selectDataComReader.Close();
                     connection.Close();
@@ -361,9 +361,9 @@ namespace VelsaNor.Classes
                     while (selectDataComReader.Read())
                     {
                         string UserId = selectDataComReader[0].ToString();
-                        DateTime ConverteDatedIn;
-                        DateTime.TryParse(selectDataComReader[1].ToString(), out ConverteDatedIn);
-                        lines.Add(new ApiHelper.SyncDataDTO { userid = UserId, punchtime = ConverteDatedIn });
+                        DateTime ConvertedDate;
+                        DateTime.TryParse(selectDataComReader[1].ToString(), out ConvertedDate);
+                        lines.Add(new ApiHelper.SyncDataDTO { userid = UserId, punchtime = ConvertedDate });
                     }
                     selectDataComReader.Close();
                     connection.Close();
