@@ -127,11 +127,11 @@ namespace VelsaNor.Classes
 					}
 				}
 
-				using (var ed = new AppDbContext())
+				using (var db = new AppDbContext())
 				{
 					// Empty string when no code is registered; null from FirstOrDefault gives the
 					// same text when concatenated.
-					syncCode = ed.SyncCodes.Select(a => a.Code).FirstOrDefault();
+					syncCode = db.SyncCodes.Select(a => a.Code).FirstOrDefault();
 				}
 
 				Task.Run(async () =>

@@ -23,7 +23,7 @@ namespace VelsaNor.Classes
 		{
 			try
 			{
-				using (var ed = new AppDbContext())
+				using (var db = new AppDbContext())
 				{
 					// The tables are created only if app.db is absent and CreateIfNotExists
 					// returns false.
@@ -32,7 +32,7 @@ namespace VelsaNor.Classes
 						// When CreateIfNotExists returns true, EF has already built the schema and
 						// no Settings row is seeded here, so the check below returns the reinstall
 						// message.
-						if (!ed.Database.CreateIfNotExists())
+						if (!db.Database.CreateIfNotExists())
 						{
 							string sql = "";
 							// Column names and types must match the model classes, because EF maps
@@ -90,16 +90,16 @@ namespace VelsaNor.Classes
 									"`StackTrace` TEXT NULL, " +
 									"`TimeStamp` TEXT NOT NULL" +
 									"); ";
-							ed.Database.ExecuteSqlCommand(sql);
+							db.Database.ExecuteSqlCommand(sql);
 							//Set Initial Data
 							var dt = DateTime.Today;
 							// First sync covers the current month; for example, a first run on 17
 							// March sets LastSynced to 1 March.
-							ed.Settings.Add(new Setting() { DbVersion = DbVersion, LastSynced = new DateTime(dt.Year, dt.Month, 1), ShowNotifications = true });
-							ed.SaveChanges();
+							db.Settings.Add(new Setting() { DbVersion = DbVersion, LastSynced = new DateTime(dt.Year, dt.Month, 1), ShowNotifications = true });
+							db.SaveChanges();
 						}
 					}
-					var set = ed.Settings.FirstOrDefault();
+					var set = db.Settings.FirstOrDefault();
 					if (set == null) return new ServiceResult() { Success = false, Message = "Database settings not found. Please reinstall the application." };
 					// A database written by a newer build is refused rather than downgraded.
 					if (set.DbVersion > DbVersion) return new ServiceResult() { Success = false, Message = "Application version is outdated for selected database. Please update application and try again." };
@@ -110,7 +110,7 @@ namespace VelsaNor.Classes
 						if (DbVersion == 2) { }
 						else if (DbVersion == 3) { }
 						set.DbVersion = DbVersion;
-						ed.SaveChanges();
+						db.SaveChanges();
 					}
 				}
 				return new ServiceResult() { Success = true, Message = "Database successfully initialized" };
