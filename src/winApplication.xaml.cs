@@ -22,7 +22,7 @@ namespace VelsaNor
         /// </summary>
         static Timer timer;
 
-        System.Windows.Forms.NotifyIcon ni;
+        System.Windows.Forms.NotifyIcon notifyIcon;
         SyncHelper syncHelper = new SyncHelper();
 
         public winApplication()
@@ -30,10 +30,10 @@ namespace VelsaNor
             InitializeComponent();
 
             // Tray icon //
-            ni = new System.Windows.Forms.NotifyIcon();
-            ni.Icon = new System.Drawing.Icon("Resources\\velsanor.ico");
-            ni.Visible = true;
-            ni.DoubleClick += (sender, args) =>
+            notifyIcon = new System.Windows.Forms.NotifyIcon();
+            notifyIcon.Icon = new System.Drawing.Icon("Resources\\velsanor.ico");
+            notifyIcon.Visible = true;
+            notifyIcon.DoubleClick += (sender, args) =>
             {
                 this.Show();
                 this.WindowState = WindowState.Normal;
@@ -280,7 +280,7 @@ namespace VelsaNor
 
             // The tray icon is disposed before shutdown so it does not remain in the notification
             // area.
-            if (ni != null) ni.Dispose();
+            if (notifyIcon != null) notifyIcon.Dispose();
             syncHelper.StopSync();
             this.Close();
             Application.Current.Shutdown();
